@@ -30,7 +30,8 @@ namespace ACadSharp.IO
         /// <summary>Makes the object of one record; section is the DXF section, null for a DWG record.</summary>
         public void Add(List<(int Code, string Value)> pairs, string? section)
         {
-            var plain = Grouped(pairs).Where(p => p.Group == null).Select(p => (p.Code, p.Value)).ToList();
+            var grouped = Grouped(pairs).ToList();
+            var plain = grouped.Where(p => p.Group == null).Select(p => (p.Code, p.Value)).ToList();
             string? Text(int code) => plain.Where(p => p.Code == code).Select(p => p.Value).FirstOrDefault();
             double Number(int code, double value = 0) => Text(code) is string s ? double.Parse(s, CultureInfo.InvariantCulture) : value;
             XYZ Point(int code, double z = 0) => new(Number(code), Number(code + 10), Number(code + 20, z));
@@ -76,7 +77,7 @@ namespace ACadSharp.IO
             o.Pairs = pairs;
             document.Objects[o.Handle] = o;
             ulong owner = Hex(Text(330));
-            ulong xdictionary = Hex(Grouped(pairs).Where(p => p.Group == "{ACAD_XDICTIONARY" && p.Code == 360).Select(p => p.Value).FirstOrDefault());
+            ulong xdictionary = Hex(grouped.Where(p => p.Group == "{ACAD_XDICTIONARY" && p.Code == 360).Select(p => p.Value).FirstOrDefault());
             _owners.Add(() =>
             {
                 o.Owner = document.GetCadObject(owner);
