@@ -43,6 +43,7 @@ internal class Program
 			catch
 			{
 				// not all files contain a thumbnail.
+				thumbnailPath = null;
 			}
 
 			// read graph

@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.Json;
 using ACadSharp.IO;
 
 public class InspectorTests : Workspace
@@ -37,6 +38,11 @@ public class InspectorTests : Workspace
         var lines = Sample[Sample.IndexOf("THUMBNAILIMAGE")..].Split('\n');
         var bitmap = Convert.FromHexString(string.Concat(lines.Where((_, i) => i > 0 && lines[i - 1].Trim() == "310")));
         Assert.Equal(bitmap, File.ReadAllBytes(F("out2.thumbnail")));
+        Assert.Equal("out2.thumbnail", Path.GetFileName(Json("out2.json").GetProperty("Thumbnail").GetString()));
+
+        Directory.CreateDirectory(F("out3.thumbnail"));
+        Assert.Equal(0, Inspector("drawing.dwg", "out3.json"));
+        Assert.Equal(JsonValueKind.Null, Json("out3.json").GetProperty("Thumbnail").ValueKind);
     }
 
     [Fact]
