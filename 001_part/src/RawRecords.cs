@@ -47,7 +47,7 @@ internal static class RawRecords
         }
 
         int used = 0;
-        ulong handle = 0;
+        ulong handleBits = 0;
         byte ch;
         do
         {
@@ -55,12 +55,12 @@ internal static class RawRecords
             ch = data[p++];
             // The handle-bit count is a 7-bit-per-byte varint, low group first, capped at five
             // bytes.
-            handle |= (ulong)(ch & 0x7f) << (7 * used++);
+            handleBits |= (ulong)(ch & 0x7f) << (7 * used++);
         } while ((ch & 0x80) != 0);
         int n = checked(p + size);
         // The trailing handle-bit count must fit in the body, since HandlesStart is End minus that
         // count in bits.
-        if (size < 2 || n > data.Length - 2 || handle > (ulong)(size * 8L)) throw new Exception("Invalid record bounds");
+        if (size < 2 || n > data.Length - 2 || handleBits > (ulong)(size * 8L)) throw new Exception("Invalid record bounds");
         // The CRC runs from the first size byte through the end of the body and is stored
         // little-endian right after it.
         if (Crc(data.AsSpan(start, n - start)) != (data[n] | (data[n + 1] << 8))) throw new Exception("Record CRC mismatch");
@@ -69,7 +69,7 @@ internal static class RawRecords
         int typeBits = Bits(data, p * 8, 2) >= 2 ? 18 : 10;
         // Length covers the size prefix, handle length, body and the two CRC bytes; HandlesStart
         // and End are bit positions, not byte offsets.
-        return new SpanInfo(start, n + 2 - start, p, typeBits, checked(n * 8 - (int)handle), n * 8);
+        return new SpanInfo(start, n + 2 - start, p, typeBits, checked(n * 8 - (int)handleBits), n * 8);
     }
 
     private static System.Collections.Generic.IEnumerable<ulong> HandleTargets(byte[] source, SpanInfo span, ulong handle)
