@@ -1,4 +1,4 @@
-using System; using System.IO; using System.Linq; using ACadSharp; using ACadSharp.Entities; using ACadSharp.Objects; using SxC=ACadSharp.Tables.Collections;
+using System; using System.IO; using System.Linq; using ACadSharp; using ACadSharp.Entities; using ACadSharp.Objects;
 using System.Security.Cryptography;using System.Text.Json;using ACadSharp.Tables;
 static class NativePurge {
  /// <summary>
@@ -16,7 +16,7 @@ static class NativePurge {
   var cs=p.GetProperty("candidates").EnumerateArray().ToArray();
   // Each manifest handle must resolve to an object whose ObjectName equals the planned type.
   // Handles are hex strings, so "1F" becomes 31.
-  foreach(var m in p.GetProperty("manifest").EnumerateArray()){ulong hm=Convert.ToUInt64(m.GetProperty("handle").GetString()!,16);var obj=doc.GetCadObject(hm)??throw new InvalidOperationException("Missing planned object");string type=m.GetProperty("type").GetString()!,runtime=obj.ObjectName;if(type=="BLOCK_HEADER")type="BLOCK_RECORD";if(runtime!=type)throw new InvalidOperationException($"Object type mismatch {hm:X}: {runtime}/{type}");}
+  foreach(var m in p.GetProperty("manifest").EnumerateArray()){ulong hm=Convert.ToUInt64(m.GetProperty("handle").GetString()!,16);var obj=doc.GetCadObject(hm)??throw new InvalidOperationException("Missing planned object");string type=m.GetProperty("type").GetString()!,runtime=obj.ObjectName;if(type==BlockHeaderType)type="BLOCK_RECORD";if(runtime!=type)throw new InvalidOperationException($"Object type mismatch {hm:X}: {runtime}/{type}");}
   // Duplicate validation runs only when the plan has duplicate_matches. A removed shape must be a
   // candidate, and the kept shape it matches must not be one.
   ExactDuplicates.Validate(doc,p);
@@ -31,10 +31,10 @@ static class NativePurge {
    // A detached owner must still point at the expected extension dictionary, and that dictionary
    // must be empty.
    if(p.TryGetProperty("raw_detach_owners",out var detachedOwners)){foreach(var item in detachedOwners.EnumerateObject()){var owner=doc.GetCadObject(Convert.ToUInt64(item.Name,16));if(owner?.XDictionary?.Handle!=Convert.ToUInt64(item.Value.GetString()!,16)||owner.XDictionary.Any())throw new InvalidOperationException("Owner dictionary mismatch");}doc.RawDonorDetachedOwners=detachedOwners.EnumerateObject().Select(r=>Convert.ToUInt64(r.Name,16)).ToHashSet();}
-   if(p.TryGetProperty("raw_dictionary_membership",out var dictionaryMembership))foreach(var item in dictionaryMembership.EnumerateObject()){if(doc.GetCadObject(Convert.ToUInt64(item.Name,16))is not CadDictionary d)throw new InvalidOperationException("Missing dictionary");d.RawDonorEntries=item.Value.EnumerateObject().ToDictionary(r=>r.Name,(Func<System.Text.Json.JsonProperty,ulong>)(r=>Convert.ToUInt64(r.Value.GetString()!,16)));}
+   if(p.TryGetProperty("raw_dictionary_membership",out var dictionaryMembership))foreach(var item in dictionaryMembership.EnumerateObject()){if(doc.GetCadObject(Convert.ToUInt64(item.Name,16))is not CadDictionary d)throw new InvalidOperationException("Missing dictionary");d.RawDonorEntries=item.Value.EnumerateObject().ToDictionary(r=>r.Name,r=>Convert.ToUInt64(r.Value.GetString()!,16));}
    if(p.TryGetProperty("raw_field_membership",out var fieldMembership))foreach(var item in fieldMembership.EnumerateObject()){if(doc.GetCadObject(Convert.ToUInt64(item.Name,16))is not FieldList f)throw new InvalidOperationException("Missing FIELDLIST donor");f.RawDonorFieldHandles=item.Value.EnumerateArray().Select(v=>Convert.ToUInt64(v.GetString()!,16)).ToArray();}
    if(p.TryGetProperty("raw_insert_membership",out var insertMembership))foreach(var item in insertMembership.EnumerateObject()){if(doc.GetCadObject(Convert.ToUInt64(item.Name,16))is not BlockRecord b)throw new InvalidOperationException("Missing backlink donor block");b.RawDonorInsertHandles=item.Value.EnumerateArray().Select(v=>Convert.ToUInt64(v.GetString()!,16)).ToArray();}
-   if(p.TryGetProperty("raw_table_membership",out var tableMembership))doc.RawDonorTableEntries=tableMembership.EnumerateObject().ToDictionary(r=>Convert.ToUInt64(r.Name,16),(Func<System.Text.Json.JsonProperty,ulong[]>)(r=>r.Value.EnumerateArray().Select(v=>Convert.ToUInt64(v.GetString()!,16)).ToArray()));
+   if(p.TryGetProperty("raw_table_membership",out var tableMembership))doc.RawDonorTableEntries=tableMembership.EnumerateObject().ToDictionary(r=>Convert.ToUInt64(r.Name,16),r=>r.Value.EnumerateArray().Select(v=>Convert.ToUInt64(v.GetString()!,16)).ToArray());
    // In raw mode, every candidate handle is recorded as removed, not just the shapes.
    doc.RawDonorRemovedHandles=cs.Select(r=>Convert.ToUInt64(r.GetProperty("handle").GetString()!,16)).ToHashSet();
    if(p.TryGetProperty("raw_block_membership",out var bm))foreach(var item in bm.EnumerateObject()){if(doc.GetCadObject(Convert.ToUInt64(item.Name,16))is not BlockRecord b)throw new InvalidOperationException("Missing donor block");b.RawDonorEntityHandles=item.Value.EnumerateArray().Select(v=>Convert.ToUInt64(v.GetString()!,16)).ToArray();}
